@@ -32,7 +32,7 @@ internal sealed class DownloadWindow : Form
     MaximizeBox = false;
     StartPosition = FormStartPosition.CenterScreen;
     status.SetBounds(25, 25, 485, 65);
-    status.Text = "Consultando o instalador oficial em updates.example…";
+    status.Text = "Consultando o instalador oficial em release-host.example…";
     progress.SetBounds(25, 100, 485, 22);
     retry.SetBounds(25, 140, 220, 32);
     retry.Text = "Tentar novamente";
@@ -77,8 +77,8 @@ internal sealed class DownloadWindow : Form
     string file = Path.Combine(dir, "Instalar.exe");
     Directory.CreateDirectory(dir);
     try {
-      status.Text = "Consultando o instalador oficial em updates.example…";
-      HttpWebResponse response = await Open("https://updates.example/api.php?action=release", token);
+      status.Text = "Consultando o instalador oficial em release-host.example…";
+      HttpWebResponse response = await Open(Bootstrap.Endpoint, token);
       string json;
       using (response) using (Stream s = response.GetResponseStream()) using (var ms = new MemoryStream()) {
         byte[] b = new byte[8192]; int n;
