@@ -15,13 +15,13 @@ def wait(condition, seconds=60):
 
 
 class Window:
-    def __init__(self, tmp_path, *stub_args):
-        self.tmp, self.dest, self.lines, self.procs = tmp_path / "tmp", tmp_path / "dest", [], []
+    def __init__(self, tmp_path, procs, *stub_args):
+        self.tmp, self.dest, self.lines, self.procs = tmp_path / "tmp", tmp_path / "dest", [], procs
         self.tmp.mkdir()
-        self.stub = self.start([sys.executable, str(ROOT / "stubs/release_host.py"), "--state", str(tmp_path / "state"),
+        stub = self.start([sys.executable, str(ROOT / "stubs/release_host.py"), "--state", str(tmp_path / "state"),
                                 "--port", "0", *stub_args], stdout=subprocess.PIPE, text=True)
-        ready = self.stub.stdout.readline().split()
-        threading.Thread(target=lambda: self.lines.extend(l.strip() for l in self.stub.stdout), daemon=True).start()
+        ready = stub.stdout.readline().split()
+        threading.Thread(target=lambda: self.lines.extend(l.strip() for l in stub.stdout), daemon=True).start()
         env = dict(os.environ, TMPDIR=str(self.tmp), **dict(s.split("=", 1) for s in ready[1:]))
         self.proc = self.start(["mono", str(EXE), "/D=%s" % self.dest], env=env)
 
@@ -47,12 +47,11 @@ class Window:
 
 @pytest.fixture
 def window(tmp_path):
-    opened = []
-    yield lambda *args: opened.append(Window(tmp_path, *args)) or opened[-1]
-    for w in opened:
-        for p in w.procs:
-            p.kill()
-            p.wait()
+    procs = []
+    yield lambda *args: Window(tmp_path, procs, *args)
+    for p in procs:
+        p.kill()
+        p.wait()
 
 
 def test_install_runs_the_verified_installer_into_the_folder(window):
