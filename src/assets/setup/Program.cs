@@ -45,14 +45,13 @@ internal sealed class DownloadWindow : Form
     FormClosing += (s, e) => { if (running && !installing && cancellation != null) cancellation.Cancel(); };
   }
 
-  async Task<System.Net.HttpWebResponse> Open(string url, CancellationToken token)
+  async Task<HttpWebResponse> Open(string url, CancellationToken token)
   {
-    Action abort = null;
     var request = (HttpWebRequest)WebRequest.Create(url);
     request.AllowAutoRedirect = false;
     request.UserAgent = "LiveInterativa-Installer/6.0.4";
     request.Timeout = 60000;
-    var registration = token.Register(abort = () => request.Abort());
+    var registration = token.Register(() => request.Abort());
     try {
       var response = (HttpWebResponse)await request.GetResponseAsync();
       if (response.StatusCode != HttpStatusCode.OK) { response.Dispose(); throw new Exception("O servidor não confirmou o download."); }
